@@ -272,7 +272,7 @@ public sealed class TrayAppContext : ApplicationContext
             var licenseKey = TryGetString(doc, "licenseKey") ?? "desconocida";
             // A key starting with "TRIAL-" counts as a trial even when isTrial is absent or false.
             var isTrial = IsTrue(doc, "isTrial") || licenseKey.StartsWith("TRIAL-", StringComparison.OrdinalIgnoreCase);
-            var deviceName = TryGetString(doc, "deviceName") ?? Environment.MachineName;
+            var deviceName = TryGetString(doc, "machineName") ?? Environment.MachineName;
             // trialExpiresAt takes precedence over expiresAt; an unparseable value is shown as it
             // is.
             var expires = TryGetString(doc, "trialExpiresAt") ?? TryGetString(doc, "expiresAt") ?? "desconocido";
