@@ -18,7 +18,7 @@ namespace WakeControlActivator
 {
     public class Form1 : Form
     {
-        private readonly string apiUrl = "https://api.wakecontrol.example";
+        private readonly string apiUrl = Environment.GetEnvironmentVariable("WAKECONTROL_API_URL") ?? "https://api.wakecontrol.example";
 
         private readonly string configPath =
             @"C:\ProgramData\WakeControl";
