@@ -347,17 +347,27 @@ public sealed class TrayAppContext : ApplicationContext
         StartProcess(path, "--manual", runAs: true);
     }
 
-    private static void RestartServiceElevated()
+    private static async void RestartServiceElevated()
     {
         if (MessageBox.Show("¿Quieres reiniciar el servicio WakeControlAgent?", "WakeControl", MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes)
         {
             return;
         }
 
-        // The two sc.exe calls each raise their own elevation prompt and run without waiting; the
-        // fixed 2.5-second pause gives the stop time to finish before start is issued.
+        // The two sc.exe calls each raise their own elevation prompt and run without waiting; start
+        // is issued once the service reports stopped, or after 30 seconds, off the UI thread.
         RunScElevated("stop WakeControlAgent");
-        Thread.Sleep(2500);
+        await Task.Run(() =>
+        {
+            try
+            {
+                using var svc = new ServiceController(ServiceName);
+                svc.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(30));
+            }
+            catch
+            {
+            }
+        });
         RunScElevated("start WakeControlAgent");
     }
 
@@ -377,7 +387,7 @@ public sealed class TrayAppContext : ApplicationContext
                 UseShellExecute = runAs,
                 Verb = runAs ? "runas" : "",
                 CreateNoWindow = true
-            });
+            })?.Dispose();
         }
         catch (System.ComponentModel.Win32Exception)
         {

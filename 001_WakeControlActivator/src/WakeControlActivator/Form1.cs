@@ -1222,7 +1222,7 @@ namespace WakeControlActivator
                         UseShellExecute = true
                     };
 
-                Process.Start(psi);
+                Process.Start(psi)?.Dispose();
 
                 lblStatus.Text =
                     "Completa el inicio de sesión de Amazon en el navegador...";
@@ -1349,7 +1349,7 @@ namespace WakeControlActivator
                         UseShellExecute = true
                     };
 
-                Process.Start(psi);
+                Process.Start(psi)?.Dispose();
             }
             catch
             {
