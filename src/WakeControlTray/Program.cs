@@ -93,7 +93,6 @@ public sealed class TrayAppContext : ApplicationContext
 
     private void RefreshTrayText()
     {
-        var serviceStatus = GetServiceStatusText();
         var agentStatus = GetAgentStatusSummary();
 
         _trayIcon.Text = ShortTrayText($"WakeControl - {agentStatus}");
@@ -272,7 +271,7 @@ public sealed class TrayAppContext : ApplicationContext
             var licenseKey = TryGetString(doc, "licenseKey") ?? "desconocida";
             // A key starting with "TRIAL-" counts as a trial even when isTrial is absent or false.
             var isTrial = IsTrue(doc, "isTrial") || licenseKey.StartsWith("TRIAL-", StringComparison.OrdinalIgnoreCase);
-            var deviceName = TryGetString(doc, "machineName") ?? Environment.MachineName;
+            var machineName = TryGetString(doc, "machineName") ?? Environment.MachineName;
             // trialExpiresAt takes precedence over expiresAt; an unparseable value is shown as it
             // is.
             var expires = TryGetString(doc, "trialExpiresAt") ?? TryGetString(doc, "expiresAt") ?? "desconocido";
@@ -285,7 +284,7 @@ public sealed class TrayAppContext : ApplicationContext
             var licenseLabel = isTrial ? "Prueba gratuita" : licenseKey;
             var expiryLabel = isTrial ? "Disponible hasta" : "Vence";
 
-            return $"Licencia: {licenseLabel}\nEquipo: {deviceName}\n{expiryLabel}: {expires}";
+            return $"Licencia: {licenseLabel}\nEquipo: {machineName}\n{expiryLabel}: {expires}";
         }
         catch
         {
