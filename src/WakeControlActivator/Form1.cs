@@ -56,7 +56,7 @@ namespace WakeControlActivator
         public Form1()
         {
             bool forceManual =
-                System.Environment.GetCommandLineArgs()
+                Environment.GetCommandLineArgs()
                     .Any(a => a.Equals("--manual",
                         StringComparison.OrdinalIgnoreCase));
 
@@ -402,12 +402,9 @@ namespace WakeControlActivator
                     null,
                     DataProtectionScope.LocalMachine);
 
-                string key =
-                    Encoding.UTF8
-                        .GetString(bytes)
-                        .Trim();
-
-                return key;
+                return Encoding.UTF8
+                    .GetString(bytes)
+                    .Trim();
             }
             catch
             {
