@@ -46,7 +46,7 @@ public class ActivatorTests : Harness
         Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(path), null, DataProtectionScope.LocalMachine));
 
     [Fact]
-    public void A1_ManualStartSetsTrialButtonFromServerState() => Ui(() =>
+    public void ManualStartSetsTrialButtonFromServerState() => Ui(() =>
     {
         var form = Open();
 
@@ -58,7 +58,7 @@ public class ActivatorTests : Harness
     });
 
     [Fact]
-    public void A2_SilentStartShowsWindowWhenStoredKeyUnreadableOrRefused() => Ui(() =>
+    public void SilentStartShowsWindowWhenStoredKeyUnreadableOrRefused() => Ui(() =>
     {
         File.WriteAllText(Dat, "not encrypted");
         File.WriteAllText(DeviceJson, "{}");
@@ -98,7 +98,7 @@ public class ActivatorTests : Harness
     });
 
     [Fact]
-    public void A3_ActivateKeyAsksForKeyThenShowsRefusal() => Ui(() =>
+    public void ActivateKeyAsksForKeyThenShowsRefusal() => Ui(() =>
     {
         var form = Open();
         var activate = Get<Button>(form, "btnActivate");
@@ -118,7 +118,7 @@ public class ActivatorTests : Harness
     });
 
     [Fact]
-    public void A4_FreeTrialRefusedThenAcceptedResultIsSaved() => Ui(() =>
+    public void FreeTrialRefusedThenAcceptedResultIsSaved() => Ui(() =>
     {
         var form = Open();
         Get<Button>(form, "btnTrial").PerformClick();
@@ -163,7 +163,7 @@ public class ActivatorTests : Harness
     });
 
     [Fact]
-    public void A5_LinkAmazonAccountStartsTrayAndCloses() => Ui(() =>
+    public void LinkAmazonAccountStartsTrayAndCloses() => Ui(() =>
     {
         var form = Activated();
         var link = Get<Button>(form, "btnActivate");
@@ -211,7 +211,7 @@ public class ActivatorTests : Harness
     }
 
     [Fact]
-    public void A6_ClosingBeforeLinkingAsksAndOnlyYesCloses() => Ui(() =>
+    public void ClosingBeforeLinkingAsksAndOnlyYesCloses() => Ui(() =>
     {
         var form = Activated();
 
@@ -226,7 +226,7 @@ public class ActivatorTests : Harness
     });
 
     [Fact]
-    public void A7_WakeOnLanPreparationRecordsEachCommand() => Ui(() =>
+    public void WakeOnLanPreparationRecordsEachCommand() => Ui(() =>
     {
         var configurator = typeof(Form1).Assembly.GetType("WakeControlActivator.WakeOnLanConfigurator")!;
         var info = new List<string>();
@@ -265,7 +265,7 @@ public class ActivatorTests : Harness
     }
 
     [Fact]
-    public void A8_ServiceStartQueriesAgentAndTrayStartsBeside()
+    public void ServiceStartQueriesAgentAndTrayStartsBeside()
     {
         Assert.True((bool)Call(typeof(Form1), "StartWakeControlService")!);
         Assert.Equal(new[] { "start WakeControlAgent", "query WakeControlAgent" }, File.ReadAllLines("sc.log"));

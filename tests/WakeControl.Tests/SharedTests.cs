@@ -14,7 +14,7 @@ public class SharedTests : Harness
     }
 
     [Fact]
-    public void S1_DeviceIdentityFallsBackToMachineNameAndSkipsPlaceholders()
+    public void DeviceIdentityFallsBackToMachineNameAndSkipsPlaceholders()
     {
         Assert.Equal(Id(Environment.MachineName.ToUpperInvariant()), DeviceIdentity.GetStableDeviceId());
 

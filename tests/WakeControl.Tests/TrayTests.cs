@@ -11,7 +11,7 @@ public class TrayTests : Harness
         Icon(tray).ContextMenuStrip!.Items.Cast<ToolStripItem>().Single(i => i.Text == item).PerformClick();
 
     [Fact]
-    public void T1_StartShowsAgentStatusInIconAndFirstItem() => Ui(() =>
+    public void StartShowsAgentStatusInIconAndFirstItem() => Ui(() =>
     {
         File.WriteAllText(StatusJson, "{\"status\":\"connected\"}");
         using var tray = new TrayAppContext();
@@ -41,7 +41,7 @@ public class TrayTests : Harness
     }
 
     [Fact]
-    public void T2_EstadoShowsServiceConnectionAndLicence() => Ui(() =>
+    public void EstadoShowsServiceConnectionAndLicence() => Ui(() =>
     {
         File.WriteAllText(StatusJson, "{\"status\":\"connected\",\"updatedAt\":\"2030-01-01T12:00:00Z\"}");
         File.WriteAllText(DeviceJson, "{\"licenseKey\":\"ABC-1\",\"machineName\":\"EQUIPO-GUARDADO\",\"expiresAt\":\"2030-06-01T12:00:00Z\"}");
@@ -70,7 +70,7 @@ public class TrayTests : Harness
     }
 
     [Fact]
-    public void T3_LicenceProblemWarnsThenOpensActivator()
+    public void LicenceProblemWarnsThenOpensActivator()
     {
         File.WriteAllText(StatusJson, "{\"status\":\"activation_required\"}");
         Ui(() =>
@@ -102,7 +102,7 @@ public class TrayTests : Harness
     });
 
     [Fact]
-    public void T4_OpenActivatorStartsItManualFromBesideTheTray() => Ui(() =>
+    public void OpenActivatorStartsItManualFromBesideTheTray() => Ui(() =>
     {
         using var tray = new TrayAppContext();
         Click(tray, "Abrir activador");
@@ -112,7 +112,7 @@ public class TrayTests : Harness
     });
 
     [Fact]
-    public void T5_RestartServiceAsksThenStopsAndStarts() => Ui(() =>
+    public void RestartServiceAsksThenStopsAndStarts() => Ui(() =>
     {
         using var tray = new TrayAppContext();
 
@@ -128,7 +128,7 @@ public class TrayTests : Harness
     });
 
     [Fact]
-    public void T6_ExitRemovesIconAndEnds() => Ui(() =>
+    public void ExitRemovesIconAndEnds() => Ui(() =>
     {
         var tray = new TrayAppContext();
         bool ended = false;
